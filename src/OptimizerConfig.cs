@@ -250,3 +250,22 @@ internal sealed class OptimizerConfig
             "EN: Disable ParticleSystem trigger module. / RU: Отключить модуль триггеров частиц.");
     }
 }
+
+/// <summary>
+/// Culling mode for distant animators, stored in the config by member name: UpdateTransforms is
+/// the safer choice, Completely the faster one.
+/// </summary>
+internal enum AnimatorCullingModeOption
+{
+    UpdateTransforms,
+    Completely
+}
+
+/// <summary>
+/// Render mode for the detected player flashlight, stored in the config by member name.
+/// </summary>
+internal enum FlashlightRenderModeOption
+{
+    Auto,
+    ForcePixel
+}

@@ -46,6 +46,10 @@ public class ConfigFile
         return entry;
     }
 
+    /// <summary>The bound entry under that section and key, as a config menu finds it; KeyNotFoundException when none.</summary>
+    public ConfigEntryBase this[string section, string key] =>
+        _entries.Find(e => e.Definition.Section == section && e.Definition.Key == key) ?? throw new KeyNotFoundException($"[{section}] {key}");
+
     public void Save()
     {
         var sb = new StringBuilder();

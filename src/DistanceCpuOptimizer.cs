@@ -585,7 +585,7 @@ namespace REPOOptimizer
         // ------------------------------------------------------------------
         //  Compatibility shim for FindObjectsByType
         // ------------------------------------------------------------------
-        private static T[] FindAll<T>() where T : UnityEngine.Object
+        internal static T[] FindAll<T>() where T : UnityEngine.Object
         {
             try
             {

@@ -461,33 +461,19 @@ namespace REPOOptimizer
         }
 
         // ------------------------------------------------------------------
-        //  Compatibility shim for FindObjectsByType
+        //  Search, through DistanceCpuOptimizer's FindObjectsByType shim
         // ------------------------------------------------------------------
         private T[] FindAllSafe<T>() where T : UnityEngine.Object
         {
             try
             {
-                return FindAll<T>();
+                return DistanceCpuOptimizer.FindAll<T>();
             }
             catch (Exception ex)
             {
                 // A failed search skips that type for this pass only; the next pass tries again.
                 _log.LogWarning($"[Objects] {typeof(T).Name} scan failed: {ex.Message}");
                 return Array.Empty<T>();
-            }
-        }
-
-        private static T[] FindAll<T>() where T : UnityEngine.Object
-        {
-            try
-            {
-                // Skipping inactive objects and sorting keeps the search cheaper.
-                return UnityEngine.Object.FindObjectsByType<T>(FindObjectsInactive.Exclude, FindObjectsSortMode.None);
-            }
-            catch (Exception)
-            {
-                // Used only when the newer call throws.
-                return UnityEngine.Object.FindObjectsOfType<T>(true);
             }
         }
 

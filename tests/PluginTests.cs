@@ -58,12 +58,14 @@ public class PluginTests : PluginHost
     [Fact]
     public void Hotkey_FlipsEnabled_OffRestoresAndOnAppliesAgain()
     {
+        var before = QualitySnapshot();
         LoadAndStart();
 
         Tap(KeyCode.F8);
         Assert.Equal("false", Plugin.Config["General", "Enabled"].GetSerializedValue());
-        Assert.Equal(4, QualitySettings.antiAliasing);
+        Assert.Equal(before, QualitySnapshot());
         Assert.Equal(1f, Pipeline.renderScale);
+        Assert.Equal(1, CountLines("[Config] Aggressive mode OFF. Original settings restored."));
 
         Tap(KeyCode.F8);
         Assert.Equal(0, QualitySettings.antiAliasing);

@@ -15,8 +15,6 @@ public class ConfigFile
     /// <summary>Values read from the file that no Bind has claimed yet, kept in file order and written back.</summary>
     private readonly List<(string Section, string Key, string Value)> _orphans = [];
 
-    public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null) { }
-
     public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
     {
         ConfigFilePath = Path.GetFullPath(configPath);
@@ -34,7 +32,7 @@ public class ConfigFile
     public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
     {
         if (!TomlTypeConverter.CanConvert(typeof(T))) throw new ArgumentException($"Type {typeof(T)} is not supported by the config system.");
-        var existing = _entries.Find(e => e.Definition.Section == section && e.Definition.Key == key);
+        var existing = Find(section, key);
         if (existing != null)
             return existing as ConfigEntry<T> ?? throw new InvalidOperationException($"[{section}] {key} is already bound with type {existing.SettingType}.");
 
@@ -47,8 +45,9 @@ public class ConfigFile
     }
 
     /// <summary>The bound entry under that section and key, as a config menu finds it; KeyNotFoundException when none.</summary>
-    public ConfigEntryBase this[string section, string key] =>
-        _entries.Find(e => e.Definition.Section == section && e.Definition.Key == key) ?? throw new KeyNotFoundException($"[{section}] {key}");
+    public ConfigEntryBase this[string section, string key] => Find(section, key) ?? throw new KeyNotFoundException($"[{section}] {key}");
+
+    private ConfigEntryBase Find(string section, string key) => _entries.Find(e => e.Definition.Section == section && e.Definition.Key == key);
 
     public void Save()
     {
@@ -93,17 +92,14 @@ public sealed class ConfigDefinition(string section, string key)
 {
     public string Section { get; } = section;
     public string Key { get; } = key;
-    public override bool Equals(object obj) => obj is ConfigDefinition d && d.Section == Section && d.Key == Key;
-    public override int GetHashCode() => (Section, Key).GetHashCode();
     public override string ToString() => $"{Section}.{Key}";
 }
 
-public class ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
+public class ConfigDescription(string description, AcceptableValueBase acceptableValues = null)
 {
     public static ConfigDescription Empty { get; } = new("");
     public string Description { get; } = description ?? "";
     public AcceptableValueBase AcceptableValues { get; } = acceptableValues;
-    public object[] Tags { get; } = tags ?? [];
 }
 
 public abstract class ConfigEntryBase
@@ -189,7 +185,6 @@ public abstract class AcceptableValueBase(Type valueType)
 {
     public Type ValueType { get; } = valueType;
     public abstract object Clamp(object value);
-    public abstract bool IsValid(object value);
     public abstract string ToDescriptionString();
 }
 
@@ -211,7 +206,6 @@ public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
         return MinValue.CompareTo(v) > 0 ? MinValue : MaxValue.CompareTo(v) < 0 ? MaxValue : v;
     }
 
-    public override bool IsValid(object value) => value is T v && MinValue.CompareTo(v) <= 0 && MaxValue.CompareTo(v) >= 0;
     public override string ToDescriptionString() => string.Format(CultureInfo.InvariantCulture, "# Acceptable value range: From {0} to {1}", MinValue, MaxValue);
 }
 

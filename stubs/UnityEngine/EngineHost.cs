@@ -19,7 +19,6 @@ namespace UnityEngine
         public static float realtimeSinceStartup => (float)EngineHost.Clock;
         public static double realtimeSinceStartupAsDouble => EngineHost.Clock;
         public static float time => (float)EngineHost.Clock;
-        public static int frameCount => EngineHost.FrameCount;
     }
 
     public class YieldInstruction { }

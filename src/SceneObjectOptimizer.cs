@@ -224,12 +224,16 @@ namespace REPOOptimizer
                 float batchInterval = Mathf.Max(0f, _config.ScanBatchIntervalSeconds.Value);
                 string[] flashlightHints = ParseHints(_config.FlashlightNameHints.Value);
 
-                // One snapshot of all three types, so a single batch counter covers them. A type
-                // whose feature is off is not searched for at all.
+                // One snapshot of all three types, so a single batch counter covers them. Each
+                // search gets a frame of its own, as GraphicsOptimizer.ScanVolumesTimeSliced gives
+                // its two. A type whose feature is off is not searched for at all.
                 var work = new List<Component>();
                 if (_config.EnableLightOptimization.Value) work.AddRange(FindAllSafe<Light>());
+                yield return null;
                 if (_config.EnableParticleOptimization.Value) work.AddRange(FindAllSafe<ParticleSystem>());
+                yield return null;
                 if (_config.DisableCameraHdr.Value) work.AddRange(FindAllSafe<Camera>());
+                yield return null;
 
                 var pass = new PassCounts();
                 int processedInBatch = 0;

@@ -6,6 +6,7 @@ using HarmonyLib;
 using REPOOptimizer;
 using UnityEngine;
 using UnityEngine.Rendering;
+using UnityEngine.Rendering.PostProcessing;
 using Xunit;
 using Object = UnityEngine.Object;
 
@@ -151,6 +152,8 @@ public class PluginTests : PluginHost
         {
             QualitySettings.antiAliasing = 8;
             lamp = Add<Light>("Lamp");
+            Add<Volume>("Global Volume").profile = new VolumeProfile { components = { new UnityEngine.Rendering.Universal.Bloom() } };
+            Add<PostProcessVolume>("Post Volume").profile = new PostProcessProfile { settings = { new AmbientOcclusion() } };
         });
         Assert.Equal(8, QualitySettings.antiAliasing);
 
@@ -160,6 +163,7 @@ public class PluginTests : PluginHost
 
         EngineHost.Run(12);
         Assert.Equal(summariesBefore + 1, CountLines("[Optimizer] Summary"));
+        Assert.Contains("volumes=2, post-FX disabled=2, lights=1/1,", LogLines.Last(l => l.Contains("[Optimizer] Summary")));
         Assert.Equal(LightShadows.None, lamp.shadows);
     }
 

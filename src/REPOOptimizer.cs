@@ -705,7 +705,7 @@ namespace REPOOptimizer
                 // The loading screen counts as active only when its static instance exists and its
                 // GameObject is active in the hierarchy. A failed read counts as not loading.
                 Component loadingUi = _loadingUiInstanceField?.GetValue(null) as Component;
-                if (loadingUi != null && loadingUi != null && loadingUi.gameObject.activeInHierarchy)
+                if (loadingUi != null && loadingUi.gameObject.activeInHierarchy)
                     return true;
             }
             catch { }
@@ -810,7 +810,7 @@ namespace REPOOptimizer
             try
             {
                 Component grabber = _physGrabberInstanceField?.GetValue(null) as Component;
-                if (grabber != null && grabber != null) return grabber.transform;
+                if (grabber != null) return grabber.transform;
             }
             catch { }
 

@@ -19,7 +19,7 @@ internal static class ReflectionUtil
         {
             // The assembly name is appended to form an assembly-qualified name; any exception
             // falls through to the scan of loaded assemblies.
-            var qualified = System.Type.GetType(fullName + ", " + assemblyName, throwOnError: false);
+            var qualified = Type.GetType(fullName + ", " + assemblyName, throwOnError: false);
             if (qualified != null) return qualified;
         }
         catch {}
